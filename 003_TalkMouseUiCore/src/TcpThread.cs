@@ -1,0 +1,172 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using WindowsInput.Native;
+
+namespace TalkMouseUiCore {
+    public class TcpThread {
+        TcpListener server;
+        NetworkStream stream;
+        UiHandler uiRef;
+        public int port;
+        public bool isQuiet;
+        const int BUFFER_SIZE = 1000000;
+        const int SMALL_BUFFER = 1000;
+        const int MAX_PORT = 65535;
+        public static readonly int INITIAL_PORT = 13002;
+        static bool staticHasActionConnection = false;
+        string toSend = "";
+        bool isAction;
+        bool isForceDisconnect;
+        public TcpThread(ref UiHandler uiRef, int initialPort, bool isAction = true) {
+            port = initialPort;
+            InitTcpListener();
+            this.uiRef = uiRef;
+            this.isAction = isAction;
+            stream = null;
+        }
+        public void ThreadProc() {
+            TcpListen();
+        }
+        public void IncrementPort() {
+            port++;
+            if (port >= MAX_PORT) {
+                port = INITIAL_PORT;
+            }
+        }
+        public void SendCommand(string command, string[] args) {
+            toSend += CommandToMobile.Create(command, args);
+        }
+        public void InitTcpListener() {
+            isForceDisconnect = false;
+            IPAddress ipAddress = IPAddress.Parse(MdnsThread.GetIpAddress());
+            server = new TcpListener(ipAddress, port);
+        }
+        public string GetTcpPort() {
+            string endpoint = server?.LocalEndpoint?.ToString() ?? "";
+            if (endpoint.Length == 0) {
+                return "";
+            }
+            return endpoint.Split(':')[1];
+        }
+        public void ForceDisconnect() {
+            server.Stop();
+            if (isAction) {
+                staticHasActionConnection = false;
+                stream?.Close();
+            }
+            else {
+                isForceDisconnect = true;
+            }
+        }
+        public void TcpListen() {
+            if (isAction) {
+                TcpListenAction();
+            }
+            else {
+                TcpListenHealth();
+            }
+        }
+        void TcpListenAction() {
+            byte[] buffer = new byte[BUFFER_SIZE];
+            int bytesRead;
+            try {
+                while (true) {
+                    server.Start();
+                    using TcpClient client = server.AcceptTcpClient();
+                    client.Client.SetSocketOption(
+                        SocketOptionLevel.Socket,
+                        SocketOptionName.KeepAlive,
+                        true
+                    );
+                    staticHasActionConnection = true;
+                    uiRef.trayRef.UpdateConnectionStatus(true);
+                    if (!isQuiet) {
+                        uiRef.QueueNotification(
+                            "デバイス接続成功",
+                            "デバイスの接続に成功しました。",
+                            false
+                        );
+                    }
+                    server.Stop();
+                    stream = client.GetStream();
+                    try {
+                        Task.Run(() => {
+                            while (true) {
+                                if (toSend.Length > 0) {
+                                    Byte[] dataToSend = Encoding.UTF8.GetBytes(toSend);
+                                    stream.Write(dataToSend, 0, dataToSend.Length);
+                                    toSend = "";
+                                }
+                            }
+                        });
+                        while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0) {
+                            string action = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                            ActionHandler.Handle(action, ref uiRef);
+                        }
+                    }
+                    catch (System.IO.IOException) {
+                    }
+                    finally {
+                        uiRef.ClearPermissions();
+                        uiRef.previewRef.UpdatePermissions();
+                        staticHasActionConnection = false;
+                        uiRef.trayRef.UpdateConnectionStatus(false);
+                        uiRef.QueueNotification(
+                            "デバイスが切断されました",
+                            "デバイスが画面ロックされているか、パソコンとデバイスが同じネットワークに接続されているかを確認してください。",
+                            true
+                        );
+                        uiRef.imageLoadingRef.ToggleVisibility(false);
+                        uiRef.trayRef.SetConnectedDeviceName("");
+                    }
+                }
+            }
+            catch (SocketException e) {
+                bool isError = e.Message.Contains("WSACancelBlockingCall");
+                if (!isError) {
+                    uiRef.RestartWithNewPort();
+                }
+            }
+        }
+        async void TcpListenHealth() {
+            try {
+                server.Start();
+                while (!staticHasActionConnection && !isForceDisconnect) {
+                    TcpClient client = await server.AcceptTcpClientAsync();
+                    Thread t = new Thread(HealthReply);
+                    t.Start(client);
+                }
+            }
+            catch (SocketException) {
+            }
+            finally {
+                server.Stop();
+            }
+        }
+        void HealthReply(object? clientArg) {
+            if (clientArg == null) {
+                return;
+            }
+            TcpClient client = (TcpClient)clientArg;
+            client.Client.SetSocketOption(
+                SocketOptionLevel.Socket,
+                SocketOptionName.KeepAlive,
+                true
+            );
+            NetworkStream stream = client.GetStream();
+            try {
+                while (true) {
+                    Byte[] dataToSend = Encoding.ASCII.GetBytes("hi");
+                    stream.Write(dataToSend, 0, dataToSend.Length);
+                    Thread.Sleep(SMALL_BUFFER);
+                }
+            }
+            catch (Exception) {
+            }
+            finally {
+                stream.Dispose();
+            }
+        }
+    }
+}
