@@ -140,7 +140,7 @@ namespace TalkMouseUiCore
             {
                 // The border animation runs only while the window is shown and is stopped before
                 // hiding.
-                if (isShow) { Show(); uiRef.rainbowAnimRef.SpinForever(this, RainbowBorderAnimation.Palette.AmiBlue); }
+                if (isShow) { Show(); uiRef.rainbowAnimRef.SpinForever(this, RainbowBorderAnimation.Palette.ElvoVex); }
                 else { uiRef.rainbowAnimRef.StopSpin(); Hide(); }
             }
             );

@@ -107,10 +107,11 @@ public partial class HistoryWindow : Window
     private void HistoryGrid_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // Guards against -1 (no selection) and against a grid row that no longer has a matching
-        // list entry after a refresh.
+        // list entry after a refresh. The grid lists the newest entry first, so row 0 is the
+        // last entry of historyList.
         if (HistoryGrid.SelectedIndex >= 0 && HistoryGrid.SelectedIndex < historyList.Count)
         {
-            HistoryTextbox.Text = historyList[HistoryGrid.SelectedIndex];
+            HistoryTextbox.Text = historyList[historyList.Count - 1 - HistoryGrid.SelectedIndex];
         }
     }
 
@@ -121,8 +122,8 @@ public partial class HistoryWindow : Window
     /// <param name="e"></param>
     private void UseHistory_Click(object sender, RoutedEventArgs e)
     {
-        // The button's Opacity is bound to column 0, which is read as a 1-based row number: an
-        // Opacity of 3 gives index 2. The cast truncates, so the value must be a whole number.
+        // The button's Opacity is bound to column 1, the entry's 1-based position in historyList:
+        // an Opacity of 3 gives index 2. The cast truncates, so the value must be a whole number.
         var targetIndex = (int)((Button)sender).Opacity - 1;
         ActionHandler.VoiceStartAndFinish(["", historyList[targetIndex]], ref uiRef!);
         SetVisibility(false);
@@ -143,7 +144,7 @@ public partial class HistoryWindow : Window
         if (MessageHelper.IsYes("このデータを削除しますか？", WINDOW_TITLE))
         {
             // The removal is persisted at once with the whole list, and the grid is rebuilt so the
-            // 1-based numbers in column 0 stay aligned with list positions.
+            // 1-based numbers in column 1 stay aligned with list positions.
             historyList.RemoveAt(targetIndex);
             PathHelper.StoreHistoryData(uiRef!.connectedDeviceUuid, historyList);
             HistoryTextbox.Text = "";

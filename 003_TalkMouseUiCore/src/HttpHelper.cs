@@ -24,6 +24,7 @@ internal class HttpHelper
     public static readonly string API_DEVICE = "device";    // data request
     public static readonly string API_HEALTH_CHECK = "health-check";
     public static readonly string API_ACP_KEY = "acp";
+    public static readonly string API_PROMPT = "prompt";   // AI prompt
     public static readonly int RETRY_LIMIT = 3;
 
     // Httpクライアントのプロパティ
@@ -60,6 +61,25 @@ internal class HttpHelper
         }
 
         return JsonConvert.DeserializeObject<DataResponseJson>(responseString)!;
+    }
+
+    /// <summary>
+    /// プロンプトと文章をAIに送り、その返答を取得する
+    /// </summary>
+    /// <param name="text">依頼する文章</param>
+    /// <param name="prompt">プロンプト</param>
+    /// <returns>返答（200以外は空文字）</returns>
+    public static string PostPrompt(string text, string prompt)
+    {
+        var response = PostAsync(API_PROMPT, new Dictionary<string, string> { { "text", text }, { "prompt", prompt } }).Result;
+        var responseString = waitForContent(response).Result;
+
+        if (response.StatusCode != System.Net.HttpStatusCode.OK)
+        {
+            return "";
+        }
+
+        return responseString;
     }
 
     /// <summary>
@@ -245,8 +265,8 @@ internal class HttpHelper
 
             using var downloadStream = await response.Content.ReadAsStreamAsync(cancelToken);
 
-            // 上書き保存
-            using var fileStream = new FileStream(PathHelper.GetTempFilePathForDevice(deviceUuid, fileUuid, fileName), FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
+            // 既にあるバイトの後ろに追記（再開時はその続きから届く）
+            using var fileStream = new FileStream(PathHelper.GetTempFilePathForDevice(deviceUuid, fileUuid, fileName), FileMode.Append, FileAccess.Write, FileShare.None, 8192, true);
 
             var buffer = new byte[8192];
             var totalReadThisAttempt = 0L;

@@ -100,7 +100,7 @@ namespace TalkMouseUiCore
                 {
                     this.Show();
                     // Needs SetUiRef to have been called first. The constructor leaves uiRef null.
-                    uiRef.rainbowAnimRef.SpinForever(this, RainbowBorderAnimation.Palette.AmiBlue);
+                    uiRef.rainbowAnimRef.SpinForever(this, RainbowBorderAnimation.Palette.ElvoVex);
                 }
                 else
                 {

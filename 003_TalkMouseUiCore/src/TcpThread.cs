@@ -34,7 +34,7 @@ namespace TalkMouseUiCore {
                 port = INITIAL_PORT;
             }
         }
-        public void SendCommand(string command, string[] args) {
+        public void SendCommand(string command, params string[] args) {
             toSend += CommandToMobile.Create(command, args);
         }
         public void InitTcpListener() {

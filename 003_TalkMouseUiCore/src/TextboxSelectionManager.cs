@@ -17,14 +17,15 @@ namespace TalkMouseUiCore {
             textBoxRef.SelectionLength = Math.Min(content.Length, textBoxRef.Text.Length);
             ScrollToCaret();
         }
-        public void CommitContent(string content = "", bool isClear = false) {
+        public string CommitContent(string content = "", bool isClear = false) {
             if (content.Length == 0 && !isClear) {
                 committedContent = textBoxRef.Text;
-                return;
+                return committedContent;
             }
             committedContent = content;
             textBoxRef.Text = committedContent;
             ScrollToCaret();
+            return committedContent;
         }
         void ScrollToCaret() {
             if (isCaretAtEnd) {

@@ -229,7 +229,7 @@ namespace TalkMouseUiCore
                 }
                 if (!uiRef.rainbowAnimRef.IsSpinning())
                 {
-                    this.uiRef.rainbowAnimRef.SpinForever(this, RainbowBorderAnimation.Palette.AmiBlue); // No need to do shrink since the whole screen is blocked here
+                    this.uiRef.rainbowAnimRef.SpinForever(this, RainbowBorderAnimation.Palette.ElvoVex); // No need to do shrink since the whole screen is blocked here
                 }
                 this.currentWord = word;
                 this.activeTextboxManagerRef.SetTemporaryContent(word);

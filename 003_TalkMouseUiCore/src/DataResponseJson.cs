@@ -1,0 +1,9 @@
+namespace TalkMouseUiCore
+{
+    /// <summary>
+    /// データAPIのレスポンス。読み取る項目はまだない。
+    /// </summary>
+    public class DataResponseJson
+    {
+    }
+}
