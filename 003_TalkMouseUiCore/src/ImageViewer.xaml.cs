@@ -1,8 +1,6 @@
 using System.ComponentModel;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 
 namespace TalkMouseUiCore
 {
@@ -29,11 +27,7 @@ namespace TalkMouseUiCore
         {
             Dispatcher.Invoke(() =>
             {
-                BitmapImage image = new BitmapImage();
-                image.BeginInit();
-                image.StreamSource = new MemoryStream(bytes);
-                image.EndInit();
-                ImageList.Children.Add(new Image { Source = image, Margin = new Thickness(0, 0, 0, 8) });
+                ImageList.Children.Add(new Image { Source = Tray.BytesToImageSource(bytes), Margin = new Thickness(0, 0, 0, 8) });
             });
         }
 

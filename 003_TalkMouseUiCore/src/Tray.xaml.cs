@@ -149,7 +149,7 @@ namespace TalkMouseUiCore
             }));
         }
 
-        private ImageSource BytesToImageSource(byte[] bytes)
+        internal static ImageSource BytesToImageSource(byte[] bytes)
         {
             BitmapImage image = new BitmapImage();
             MemoryStream stream = new MemoryStream(bytes);
