@@ -1,9 +1,9 @@
 // 代役: PostSharp（アスペクト織り込みツール）。NuGet で配布されておらず、この環境で動く織り込み器もないため、
-// コアが参照する型だけを置く。何も織り込まれないので、属性は付けても動作しない。
+// コアが参照する型だけを置く。何も織り込まれないので、App が DispatcherUnhandledException から OnException を呼ぶ。
 namespace PostSharp.Aspects
 {
     /// <summary>
-    /// 例外発生時に呼ばれるアスペクトの基底。代役では呼ばれない。
+    /// 例外発生時に呼ばれるアスペクトの基底。代役では App が呼ぶ。
     /// </summary>
     public abstract class OnExceptionAspect : Attribute
     {

@@ -1,4 +1,5 @@
 using Microsoft.Toolkit.Uwp.Notifications;
+using PostSharp.Aspects;
 using System;
 using System.CodeDom.Compiler;
 using System.Windows;
@@ -18,8 +19,8 @@ namespace TalkMouseUi
 
         public App()
         {
-
-
+            // Nothing weaves [HandleExceptions], so exceptions that reach the dispatcher are reported through it here.
+            DispatcherUnhandledException += (sender, e) => new HandleExceptionsAttribute().OnException(new MethodExecutionArgs(e.Exception));
         }
 
         protected override void OnStartup(StartupEventArgs e)

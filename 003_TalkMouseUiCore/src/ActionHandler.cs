@@ -89,7 +89,10 @@ namespace TalkMouseUiCore
                     uiRef.previewRef!.SendButton_ClickInterior();
                     break;
                 case "ai":
-                    uiRef.previewRef!.AiButton_ClickInterior();
+                    if (uiRef.HasAiPermission())
+                    {
+                        uiRef.previewRef!.AiButton_ClickInterior();
+                    }
                     break;
                 case "keys":
                     var keys = args[1..];

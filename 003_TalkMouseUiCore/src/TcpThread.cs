@@ -47,7 +47,7 @@ namespace TalkMouseUiCore {
             if (endpoint.Length == 0) {
                 return "";
             }
-            return endpoint.Split(':')[1];
+            return endpoint.Split(':')[^1];
         }
         public void ForceDisconnect() {
             server.Stop();
