@@ -456,6 +456,8 @@ namespace TalkMouseUiCore
             if (cancellersByUuid.ContainsKey(uuid))
             {
                 UpdateStatusByUuid(uuid, DownloadStatus.Cancelled);
+                // A cancelled file is no longer saved, since its folder is deleted below.
+                completedFiles.RemoveAll(file => file.uuid == uuid);
                 cancellersByUuid[uuid].Cancel();
                 Task.Run(async () =>
                 {

@@ -91,7 +91,7 @@ namespace TalkMouseUiCore
 
         public async Task ResetLoadingCount()
         {
-            current = 1;
+            current = 0;
             total = 0;
 
             await UpdateLoadingCounter("");

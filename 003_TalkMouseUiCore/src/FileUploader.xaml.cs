@@ -47,7 +47,7 @@ namespace TalkMouseUiCore
 
             /// <summary>
             /// The uuid is a checksum of the path, so the same file added twice gets the same uuid.
-            /// Uuid lookups then always find the first entry.
+            /// A file already in the list is therefore not added again.
             /// </summary>
             public FileUploadInfo(string path, string name)
             {
@@ -261,6 +261,7 @@ namespace TalkMouseUiCore
                         continue;
                     }
                     FileUploadInfo info = new FileUploadInfo(path, name);
+                    if (GetIndexByUuid(info.uuid) != -1) { continue; }
                     uploadFiles.Add(info);
                     uiRef.tcpRef.SendCommand(CommandToMobile.FILE_INFO, info.uuid, name, PathHelper.GetFileInfo(path)?.Length.ToString() ?? "0");
                 }
@@ -307,10 +308,16 @@ namespace TalkMouseUiCore
             {
                 httpThread = new HttpServerThread(ref uiRef);
                 // The server runs on its own task. This task polls every 100 ms until the server
-                // reports it has started, then sends its address and token to the phone.
-                Task.Run(async () => await httpThread.AsyncStart(cancelToken));
+                // reports it has started, then sends its address and token to the phone. Polling
+                // stops when the window is hidden, or when the server task ends without starting;
+                // its error is then written to error.log.
+                Task serverTask = Task.Run(async () => await httpThread.AsyncStart(cancelToken));
 
-                while (!httpThread.IsStarted()) { Thread.Sleep(100); }
+                while (!httpThread.IsStarted())
+                {
+                    if (serverTask.IsCompleted) { await serverTask; return; }
+                    await Task.Delay(100, cancelToken);
+                }
 
                 uiRef.tcpRef.SendCommand(CommandToMobile.FILE_SERVER,
                     httpThread.GetAddress(),
@@ -318,6 +325,7 @@ namespace TalkMouseUiCore
                 );
             }
             catch (OperationCanceledException) { }
+            catch (Exception e) { ErrorHelper.HandleGeneralError(e); }
         }
 
         /// <summary>
@@ -338,10 +346,11 @@ namespace TalkMouseUiCore
         
         public void UpdateStatusByUuid(string uuid, UploadStatus status)
         {
-            int index = GetIndexByUuid(uuid);
-            if (index == -1) { return; }
-
             Dispatcher.Invoke(() => {
+                // The index is looked up on the dispatcher thread, where rows are removed.
+                int index = GetIndexByUuid(uuid);
+                if (index == -1) { return; }
+
                 uploadFiles[index].status = status;
                 uploadFiles[index].color = status.ToColor();
 
@@ -379,6 +388,7 @@ namespace TalkMouseUiCore
                         for (int i = 0; i < dialog.FileNames.Count(); i++)
                         {
                             FileUploadInfo info = new FileUploadInfo(dialog.FileNames[i], dialog.SafeFileNames[i]);
+                            if (GetIndexByUuid(info.uuid) != -1) { continue; }
                             uploadFiles.Add(info);
 
                             uiRef.tcpRef.SendCommand(CommandToMobile.FILE_INFO, info.uuid, dialog.SafeFileNames[i], PathHelper.GetFileInfo(dialog.FileNames[i])?.Length.ToString() ?? "0");
@@ -396,7 +406,8 @@ namespace TalkMouseUiCore
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK && !string.IsNullOrWhiteSpace(dialog.SelectedPath))
             {
                 if (string.IsNullOrWhiteSpace(dialog.SelectedPath)) { return; }
-                uploadFiles.Add(new FileUploadInfo(dialog.SelectedPath, dialog.SelectedPath));
+                // Folders cannot be sent, as with a dropped folder.
+                MessageHelper.ShowWarning(this, "フォルダーは携帯に転送できません：\n※ " + dialog.SelectedPath.Split("\\").Last());
             }
         }
 
@@ -421,6 +432,7 @@ namespace TalkMouseUiCore
             // Resets the entry to its initial state and sends its info again, so the phone offers
             // the file anew.
             uploadFiles[index].status = UploadStatus.Suspended;
+            uploadFiles[index].color = uploadFiles[index].status.ToColor();
             uploadFiles[index].progress = 0;
             uploadFiles[index].sizeProgress = "";
             uploadFiles[index].progressPercent = 0;
@@ -445,16 +457,16 @@ namespace TalkMouseUiCore
 
         /// <summary>
         /// progress is a fraction; 0.42 shows as 42, and values above 1 are capped at 100. The
-        /// index is looked up before dispatching. An empty sizeProgress keeps the previous size
-        /// text.
+        /// index is looked up on the dispatcher thread, where rows are removed. An empty
+        /// sizeProgress keeps the previous size text.
         /// </summary>
         public void UpdateProgress(string uuid, double progress, string sizeProgress = "")
         {
-            int index = GetIndexByUuid(uuid);
-            if (index == -1) { return; }
-
             Dispatcher.Invoke(async () =>
             {
+                int index = GetIndexByUuid(uuid);
+                if (index == -1) { return; }
+
                 uploadFiles[index].progress = progress;
                 if (sizeProgress.Length > 0) { uploadFiles[index].sizeProgress = sizeProgress; }
                 uploadFiles[index].progressPercent = Math.Min(100, progress * 100);

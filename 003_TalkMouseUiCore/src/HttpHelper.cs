@@ -279,9 +279,9 @@ internal class HttpHelper
 
                 await fileStream.WriteAsync(buffer, 0, bytesRead, cancelToken);
 
-                // totalRead includes the resume offset while totalBytes is only the length of this
-                // response, so the ratio can go above 1 on a resumed download.
-                var percentage = (double)totalRead / totalBytes.Value;
+                // totalRead includes the resume offset and totalBytes is only the length of this
+                // response, so the offset is added to the total as well.
+                var percentage = (double)totalRead / (totalBytes.Value + totalRead - totalReadThisAttempt);
                 if (progressCallback != null)
                 {
                     progressCallback(callbackIndex, percentage, MakeSizeProgressString(totalRead, size));

@@ -65,12 +65,17 @@ namespace TalkMouseUiCore
         public void RestartMdns(string port, string healthPort)
         {
             mdns.Unadvertise();
+            // RunMdns starts a new multicast service, so the old one is stopped here.
+            mdns.Mdns.Dispose();
+            mdns.Dispose();
             RunMdns(port, healthPort);
         }
 
         public void StopMdns()
         {
             mdns.Unadvertise();
+            mdns.Mdns.Dispose();
+            mdns.Dispose();
         }
 
         public bool IsMdnsReady()

@@ -32,6 +32,7 @@ namespace TalkMouseUiCore
 
 		const int SHRINK_FRAMES = 18;
 		const int SPIN_PAUSE_MS = 125;
+		const int SHRINK_PAUSE_MS = 15;
 		const double COLOR_OFFSET = 0.1;
 		const int BORDER_THICKNESS = 4;
 
@@ -83,7 +84,8 @@ namespace TalkMouseUiCore
 
 		/// <summary>
 		/// Hooks the target window's message loop so the frame can hide, reappear and follow it as
-		/// it moves. Does nothing until SpinForever has set a target.
+		/// it moves. Does nothing until SpinForever has set a target. The hook added by an earlier
+		/// call is removed first, so only one stays.
 		/// </summary>
 		void InitWindowMovementHook()
 		{
@@ -93,8 +95,10 @@ namespace TalkMouseUiCore
 			var hWnd = new WindowInteropHelper(spinForeverTargetRef).Handle;
 			var src = HwndSource.FromHwnd(hWnd);
 
-			src.AddHook(WndProc);
-			src.AddHook(WndProc);
+			_hwndSrc?.RemoveHook(_hwndSrcHook);
+			_hwndSrc = src;
+			_hwndSrcHook = WndProc;
+			src.AddHook(_hwndSrcHook);
 		}
 
 		/// <summary>
@@ -231,6 +235,10 @@ namespace TalkMouseUiCore
 					SetSize(dim);
 
 					SpinColors();
+
+					// Lets each frame render before the next one.
+					Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
+					Thread.Sleep(SHRINK_PAUSE_MS);
 				}
 
 				StopShowing();

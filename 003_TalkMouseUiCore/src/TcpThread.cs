@@ -16,6 +16,7 @@ namespace TalkMouseUiCore {
         public static readonly int INITIAL_PORT = 13002;
         static bool staticHasActionConnection = false;
         string toSend = "";
+        readonly object sendLock = new object();
         bool isAction;
         bool isForceDisconnect;
         public TcpThread(ref UiHandler uiRef, int initialPort, bool isAction = true) {
@@ -35,7 +36,9 @@ namespace TalkMouseUiCore {
             }
         }
         public void SendCommand(string command, params string[] args) {
-            toSend += CommandToMobile.Create(command, args);
+            lock (sendLock) {
+                toSend += CommandToMobile.Create(command, args);
+            }
         }
         public void InitTcpListener() {
             isForceDisconnect = false;
@@ -69,6 +72,7 @@ namespace TalkMouseUiCore {
         }
         void TcpListenAction() {
             byte[] buffer = new byte[BUFFER_SIZE];
+            char[] chars = new char[BUFFER_SIZE];
             int bytesRead;
             try {
                 while (true) {
@@ -90,24 +94,31 @@ namespace TalkMouseUiCore {
                     }
                     server.Stop();
                     stream = client.GetStream();
+                    // 送信ループはこの接続の間だけ回す
+                    CancellationTokenSource sendCanceller = new CancellationTokenSource();
+                    // 読み込みの境目で切れた文字は次の読み込みと合わせて読む
+                    Decoder decoder = Encoding.UTF8.GetDecoder();
                     try {
                         Task.Run(() => {
-                            while (true) {
+                            while (!sendCanceller.IsCancellationRequested) {
                                 if (toSend.Length > 0) {
-                                    Byte[] dataToSend = Encoding.UTF8.GetBytes(toSend);
-                                    stream.Write(dataToSend, 0, dataToSend.Length);
-                                    toSend = "";
+                                    lock (sendLock) {
+                                        Byte[] dataToSend = Encoding.UTF8.GetBytes(toSend);
+                                        stream.Write(dataToSend, 0, dataToSend.Length);
+                                        toSend = "";
+                                    }
                                 }
                             }
                         });
                         while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0) {
-                            string action = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                            string action = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                             ActionHandler.Handle(action, ref uiRef);
                         }
                     }
                     catch (System.IO.IOException) {
                     }
                     finally {
+                        sendCanceller.Cancel();
                         uiRef.ClearPermissions();
                         uiRef.previewRef.UpdatePermissions();
                         staticHasActionConnection = false;

@@ -39,7 +39,7 @@ namespace TalkMouseUiCore {
             if (isRecognizing) {
                 if (textBoxRef.CaretIndex == 0 && caretIndex > 0) {
                     textBoxRef.CaretIndex =
-                        isCaretAtEnd ? Math.Max(0, textBoxRef.Text.Length - 1) : caretIndex;
+                        isCaretAtEnd ? textBoxRef.Text.Length : caretIndex;
                 }
                 return;
             }

@@ -193,11 +193,10 @@ namespace TalkMouseUiCore
             }
             // A second call while a restart is running returns at once, so overlapping
             // network-change events do not tear the listeners down twice.
-            if (isRestarting)
+            if (Interlocked.Exchange(ref isRestarting, true))
             {
                 return;
             }
-            isRestarting = true;
 
             // ネットワーク関連は接続できるまで待つ
             while (!mdnsRef.IsMdnsReady());
@@ -316,15 +315,18 @@ namespace TalkMouseUiCore
 
         private void ShowQueuedNotificationIfExists()
         {
-            if (queuedNotification != null)
+            // The pending notification is taken and cleared in one step, so one queued while this
+            // one is shown waits for the next loop tick.
+            QueuedNotification? notification = Interlocked.Exchange(ref queuedNotification, null);
+            if (notification != null)
             {
                 // Earlier toasts from this app are cleared so only the newest notification stays
                 // in the action centre.
                 ToastNotificationManagerCompat.History.Clear();
                 new ToastContentBuilder()
-             .AddText(queuedNotification.title)
-             .AddText(queuedNotification.content)
-             .SetToastScenario(queuedNotification.isReminder ? ToastScenario.Reminder : ToastScenario.Default)
+             .AddText(notification.title)
+             .AddText(notification.content)
+             .SetToastScenario(notification.isReminder ? ToastScenario.Reminder : ToastScenario.Default)
              .AddButton(new ToastButton()
                   .SetContent("了解")
                   .AddArgument("skipTray", true)
@@ -332,7 +334,6 @@ namespace TalkMouseUiCore
              .Show();
                 // Only the latest queued notification is kept. QueueNotification overwrites any
                 // pending one, so a notification queued twice between loop ticks shows once.
-                queuedNotification = null;
             }
         }
 

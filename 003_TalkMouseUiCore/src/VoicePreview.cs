@@ -602,8 +602,8 @@ namespace TalkMouseUiCore
                 _ = this.activeTextboxManagerRef.CommitContent("", false); // just erase the preview
             }
             // AI send is enabled only while the AI box holds text, whether that text was typed or
-            // filled in by a request.
-            this.AiSendButton.IsEnabled = AiOutputTextBox.Text.Length > 0;
+            // filled in by a request, and never while recognition is running.
+            this.AiSendButton.IsEnabled = !isRecognizing && AiOutputTextBox.Text.Length > 0;
         }
 
         private void AiOutputTextBox_SelectionChanged(object sender, RoutedEventArgs e)
