@@ -64,10 +64,8 @@ namespace TalkMouseUiCore
         /// </summary>
         public void RestartMdns(string port, string healthPort)
         {
-            mdns.Unadvertise();
             // RunMdns starts a new multicast service, so the old one is stopped here.
-            mdns.Mdns.Dispose();
-            mdns.Dispose();
+            StopMdns();
             RunMdns(port, healthPort);
         }
 
